@@ -17,6 +17,9 @@ namespace CannotCopyPasteJavaEditor_WPF
             Timeout = TimeSpan.FromSeconds(15)
         };
 
+        // 更新サーバーのフォルダURL（環境変数 JAVAEDITOR_UPDATE_URL で変更できる）
+        private static string UpdateBaseUrl => Environment.GetEnvironmentVariable("JAVAEDITOR_UPDATE_URL") ?? "https://tools.example/class/PK1_JavaEditor/";
+
         public static Version GetCurrentVersion()
         {
             return Assembly.GetExecutingAssembly().GetName().Version ?? new Version(0, 0, 0, 0);
@@ -45,7 +48,7 @@ namespace CannotCopyPasteJavaEditor_WPF
             try
             {
                 // 最新のバージョンが記載されたテキストファイルのURL
-                string json = await httpClient.GetStringAsync("https://tools.example/class/PK1_JavaEditor/javaEditorVersion.txt");
+                string json = await httpClient.GetStringAsync(UpdateBaseUrl + "javaEditorVersion.txt");
                 return new Version(json.Trim());
             }
             catch
@@ -68,7 +71,7 @@ namespace CannotCopyPasteJavaEditor_WPF
                 if (Directory.Exists(extractDir)) Directory.Delete(extractDir, true);
 
                 // 最新のzipファイルのURL
-                string downloadUrl = "https://tools.example/class/PK1_JavaEditor/CannotCopyPasteJavaEditor_WPF.zip";
+                string downloadUrl = UpdateBaseUrl + "CannotCopyPasteJavaEditor_WPF.zip";
 
                 using (var res = await httpClient.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead))
                 {
