@@ -85,7 +85,7 @@ namespace CannotCopyPasteJavaEditor_WPF
                 string batPath = Path.Combine(currentDir, "Update_MyApp.bat");
                 string batScript = BuildUpdateBatchScript(currentDir, extractDir, Path.GetFileName(currentExePath));
 
-                File.WriteAllText(batPath, batScript, Encoding.ASCII);
+                File.WriteAllText(batPath, batScript, new UTF8Encoding(false));
 
                 Process.Start(new ProcessStartInfo
                 {
@@ -107,6 +107,7 @@ namespace CannotCopyPasteJavaEditor_WPF
         {
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("@echo off");
+            sb.AppendLine("chcp 65001 > nul");
             sb.AppendLine("echo Updating application...");
 
             sb.AppendLine("timeout /t 3 /nobreak > nul");

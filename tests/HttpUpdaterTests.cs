@@ -56,10 +56,13 @@ namespace CannotCopyPasteJavaEditor_WPF.Tests
         [Fact]
         public void BuildUpdateBatchScript_CopiesNewFilesAndRestartsExe()
         {
-            string currentDir = Path.Combine("C:", "Apps", "Editor");
+            string currentDir = Path.Combine("C:", "Users", "山田", "Editor");
             string extractDir = Path.Combine(currentDir, "update_new");
 
             var script = (string)Invoke("BuildUpdateBatchScript", currentDir, extractDir, "Editor.exe")!;
+
+            // 日本語のパスを正しく読めるよう、パスより前にコードページを UTF-8 にする
+            Assert.StartsWith("@echo off" + Environment.NewLine + "chcp 65001 > nul" + Environment.NewLine, script);
 
             Assert.Contains($"xcopy \"{extractDir}\\*\" \"{currentDir}\\\" /E /Y /I", script);
             Assert.Contains($"rd /s /q \"{extractDir}\"", script);
