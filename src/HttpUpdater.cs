@@ -48,8 +48,8 @@ namespace CannotCopyPasteJavaEditor_WPF
             try
             {
                 // 最新のバージョンが記載されたテキストファイルのURL
-                string json = await httpClient.GetStringAsync(UpdateBaseUrl + "javaEditorVersion.txt");
-                return new Version(json.Trim());
+                string versionText = await httpClient.GetStringAsync(UpdateBaseUrl + "javaEditorVersion.txt");
+                return new Version(versionText.Trim());
             }
             catch
             {
