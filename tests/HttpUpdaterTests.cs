@@ -23,10 +23,10 @@ namespace CannotCopyPasteJavaEditor_WPF.Tests
         [InlineData("not a version", null)]
         public async Task GetLatestVersionAsync_ReadsVersionFileFromUpdateUrl(string body, string? expected)
         {
-            var port = new TcpListener(IPAddress.Loopback, 0);
-            port.Start();
-            string prefix = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/";
-            port.Stop();
+            var portFinder = new TcpListener(IPAddress.Loopback, 0);
+            portFinder.Start();
+            string prefix = $"http://127.0.0.1:{((IPEndPoint)portFinder.LocalEndpoint).Port}/";
+            portFinder.Stop();
 
             using var listener = new HttpListener();
             listener.Prefixes.Add(prefix);
